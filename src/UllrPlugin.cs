@@ -34,6 +34,7 @@ namespace UllrSkiAndSnowboard
         public static ConfigEntry<bool> AutoEngageOnSlope { get; private set; }
         public static ConfigEntry<bool> AutoMarkNearestPeak { get; private set; }
         public static ConfigEntry<bool> ShowRidingHud { get; private set; }
+        public static ConfigEntry<bool> ShowStowedGearOnBack { get; private set; }
 
         private Harmony _harmony;
         private ButtonConfig _toggleRideButton;
@@ -72,6 +73,7 @@ namespace UllrSkiAndSnowboard
             AutoEngageOnSlope = Config.Bind("3 - Controls & HUD (Client)", "AutoEngageOnSlope", true, "Automatically click into riding mode when sprinting onto a snowy slope (>8.5 deg) or Jump Ramp.");
             AutoMarkNearestPeak = Config.Bind("3 - Controls & HUD (Client)", "AutoMarkNearestPeak", true, "Automatically place a 'Ullr's Summit' minimap pin on the tallest nearby Mountain peak on first equip.");
             ShowRidingHud = Config.Bind("3 - Controls & HUD (Client)", "ShowRidingHud", true, "Display the compact speedometer, hop-charge, and slalom timer widget while actively riding.");
+            ShowStowedGearOnBack = Config.Bind("3 - Controls & HUD (Client)", "ShowStowedGearOnBack", true, "Show the equipped Skis or Snowboard stowed on your back while not riding.");
         }
 
         private void RegisterInputs()
