@@ -322,6 +322,8 @@ namespace UllrSkiAndSnowboard.Physics
 
             // Surface detection
             bool grounded = SampleGround(out Vector3 groundNormal, out bool onSnow, out RunicJumpRamp? ramp);
+            // A hop or ramp pop still rising off the surface is airborne, though the ground probe reaches it.
+            if (_wasAirborne && Vector3.Dot(body.linearVelocity, groundNormal) > 1f) grounded = false;
             _smoothedNormal = Vector3.Slerp(_smoothedNormal, grounded ? groundNormal : Vector3.up, dt * 10f).normalized;
 
             RideSyncFlags flags = RideSyncFlags.None;
