@@ -248,6 +248,7 @@ namespace UllrSkiAndSnowboard.Physics
                 Vector3 launchVel = _player.m_body.linearVelocity;
                 launchVel.y = Mathf.Max(launchVel.y, 4.8f);
                 _player.m_body.linearVelocity = launchVel;
+                _wasAirborne = true;
                 PlayClip(ProceduralAssets.JumpPopClip, 0.7f, 1.05f);
             }
         }
@@ -322,7 +323,7 @@ namespace UllrSkiAndSnowboard.Physics
 
             // Surface detection
             bool grounded = SampleGround(out Vector3 groundNormal, out bool onSnow, out RunicJumpRamp? ramp);
-            // A hop or ramp pop still rising off the surface is airborne, though the ground probe reaches it.
+            // A hop, ramp pop or tow hop-off still rising off the surface is airborne, though the ground probe reaches it.
             if (_wasAirborne && Vector3.Dot(body.linearVelocity, groundNormal) > 1f) grounded = false;
             _smoothedNormal = Vector3.Slerp(_smoothedNormal, grounded ? groundNormal : Vector3.up, dt * 10f).normalized;
 

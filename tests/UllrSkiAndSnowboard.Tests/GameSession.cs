@@ -50,12 +50,15 @@ public sealed class GameSession : IDisposable
         Engine.Frame();
     }
 
+    /// <summary>Ends the game; a script callback that threw during it fails the test.</summary>
     public void Dispose()
     {
         Console.SetOut(_console);
         Input.HeldKeys.Clear();
+        var thrown = Engine.Exceptions.ToList();
         Engine.Reset();
         try { Directory.Delete(Root, true); } catch (IOException) { }
+        Assert.Empty(thrown);
     }
 
     /// <summary>Output printed since <paramref name="mark"/> (a length of <see cref="Output"/> taken earlier).</summary>
