@@ -154,6 +154,17 @@ public class StructureTests
         return gate;
     }
 
+    /// <summary>A start, a checkpoint and a finish gate on snowy flat ground, the rider clicked in.</summary>
+    private static GameSession RaceCourse(out SlalomGate start, out SlalomGate check, out SlalomGate finish)
+    {
+        var game = OnSnowyMeadow();
+        start = Gate(game, 10f, 2);
+        check = Gate(game, 30f, 0);
+        finish = Gate(game, 50f, 1);
+        game.Press(KeyCode.X);
+        return game;
+    }
+
     private static void PassThrough(GameSession game, SlalomGate gate)
     {
         game.Goto(gate.transform.position, 0f);
@@ -163,11 +174,7 @@ public class StructureTests
     [Fact]
     public void ARaceStartsCountsCheckpointsFinishesAndBroadcastsTheResult()
     {
-        using var game = OnSnowyMeadow();
-        var start = Gate(game, 10f, 2);
-        var check = Gate(game, 30f, 0);
-        var finish = Gate(game, 50f, 1);
-        game.Press(KeyCode.X);
+        using var game = RaceCourse(out var start, out var check, out var finish);
 
         PassThrough(game, start);
         Assert.Contains("[Center] SLALOM RACE STARTED! Shred through the gates!", game.Output);
@@ -183,11 +190,7 @@ public class StructureTests
     [Fact]
     public void ACheckpointCountsOnceAndAFinishWithoutAStartIsIgnored()
     {
-        using var game = OnSnowyMeadow();
-        var start = Gate(game, 10f, 2);
-        var check = Gate(game, 30f, 0);
-        var finish = Gate(game, 50f, 1);
-        game.Press(KeyCode.X);
+        using var game = RaceCourse(out var start, out var check, out var finish);
 
         PassThrough(game, finish);
         PassThrough(game, check);
