@@ -356,7 +356,6 @@ public class HitData
 {
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public HitType m_hitType;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();

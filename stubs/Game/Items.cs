@@ -24,8 +24,6 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
-        public int m_stack = 1;
-        public int m_quality = 1;
         public bool m_equipped;
 
         /// <summary>A copy that shares m_shared with this one.</summary>
@@ -73,13 +71,6 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        if (m_StatusEffects == null) return null;
-        foreach (StatusEffect se in m_StatusEffects)
-            if (se != null && se.name.GetStableHashCode() == nameHash) return se;
-        return null;
-    }
 }
 
 public class Recipe : ScriptableObject

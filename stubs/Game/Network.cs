@@ -28,9 +28,7 @@ public class ZDO
 {
     /// <summary>The peer id of this machine; remote views made by the host use other ids.</summary>
     public const long LocalPeerId = 1L;
-    static long s_nextUid;
 
-    public readonly long m_uid = ++s_nextUid;
     public long m_owner;
     public Vector3 m_position;
     public Quaternion m_rotation = Quaternion.identity;
@@ -39,8 +37,6 @@ public class ZDO
 
     public ZDO(long owner) { m_owner = owner; }
 
-    public long GetOwner() => m_owner;
-    public void SetOwner(long owner) => m_owner = owner;
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
@@ -50,7 +46,6 @@ public class ZDO
     public void Set(int hash, float value) => m_floats[hash] = value;
 
     public Vector3 GetPosition() => m_position;
-    public Quaternion GetRotation() => m_rotation;
 }
 
 public static class ZDOVars
@@ -134,7 +129,6 @@ public class ZNetScene : MonoBehaviour
 /// <summary>Routed RPCs on one machine: an invoke calls every handler registered under the name, with this machine as sender.</summary>
 public class ZRoutedRpc
 {
-    public const long Everybody = 0L;
     public static ZRoutedRpc instance;
 
     readonly Dictionary<string, List<Delegate>> m_handlers = new Dictionary<string, List<Delegate>>();
@@ -186,5 +180,4 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(int hash, float value) { if (m_floats == null) Awake(); m_floats[hash] = value; }
     public void SetBool(int hash, bool value) { if (m_bools == null) Awake(); m_bools[hash] = value; }
     public float GetFloat(int hash) => m_floats != null && m_floats.TryGetValue(hash, out float v) ? v : 0f;
-    public bool GetBool(int hash) => m_bools != null && m_bools.TryGetValue(hash, out bool v) && v;
 }

@@ -43,11 +43,6 @@ public static class ZInput
         return k != KeyCode.None && Input.GetKeyDown(k);
     }
 
-    public static bool GetButtonUp(string name)
-    {
-        KeyCode k = GetButtonKey(name);
-        return k != KeyCode.None && Input.GetKeyUp(k);
-    }
 
     public static float GetJoyLeftStickX() => 0f;
     public static float GetJoyLeftStickY() => 0f;
@@ -77,7 +72,6 @@ public class MessageHud : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) => Show(type, text);
 
     internal static void Show(MessageType type, string text) => Console.Out.WriteLine("[" + type + "] " + text);
 }

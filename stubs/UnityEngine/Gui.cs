@@ -10,7 +10,6 @@ public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 public class GUIContent
 {
     public string text;
-    public Texture image;
 
     public GUIContent() { text = ""; }
     public GUIContent(string text) { this.text = text ?? ""; }

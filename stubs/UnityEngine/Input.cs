@@ -32,8 +32,6 @@ public static class Input
     /// <summary>Held this frame and not held in the previous frame.</summary>
     public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && !s_previous.Contains(key);
 
-    public static bool GetKeyUp(KeyCode key) => !s_held.Contains(key) && s_previous.Contains(key);
-
     internal static void EndFrame()
     {
         s_previous.Clear();

@@ -9,7 +9,6 @@ public static class Mathf
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
 
@@ -23,7 +22,6 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
     public static float LerpAngle(float a, float b, float t)
     {
         float delta = Repeat(b - a, 360f);
@@ -50,12 +48,9 @@ public static class Mathf
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Round(float f) => (float)Math.Round(f);
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-    public static bool Approximately(float a, float b) =>
-        Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 }
 
 public struct Vector2 : IEquatable<Vector2>
@@ -400,10 +395,6 @@ public struct Color : IEquatable<Color>
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
     public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
 
     public float maxColorComponent => Math.Max(Math.Max(r, g), b);
@@ -438,10 +429,6 @@ public struct Rect
 
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
     public Vector2 size => new Vector2(width, height);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }

@@ -36,7 +36,6 @@ public struct LayerMask
 
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
 
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
 
     public static int GetMask(params string[] layerNames)
     {
@@ -56,7 +55,6 @@ public class Rigidbody : Component
     public Vector3 angularVelocity { get; set; }
     public bool useGravity { get; set; } = true;
     public bool isKinematic { get; set; }
-    public float mass { get; set; } = 1f;
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }

@@ -95,8 +95,6 @@ public class Material : Object
 
     public Shader shader { get => m_shader; set => m_shader = value; }
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-    public string[] shaderKeywords => m_keywords.ToArray();
 
     /// <summary>Whether the material's shader declares the property.</summary>
     public bool HasProperty(string name) => name != null && m_shader?.m_properties != null && m_shader.m_properties.Contains(name);
@@ -106,10 +104,7 @@ public class Material : Object
     public void SetFloat(string name, float value) => m_floats[name] = value;
     public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
     public void SetTexture(string name, Texture value) => m_textures[name] = value;
-    public Texture GetTexture(string name) => m_textures.TryGetValue(name, out Texture t) ? t : null;
     public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 }
 
 public class Texture : Object
@@ -160,8 +155,6 @@ public class Texture2D : Texture
         if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color;
     }
 
-    public Color GetPixel(int x, int y) =>
-        m_pixels[Math.Clamp(y, 0, m_height - 1) * m_width + Math.Clamp(x, 0, m_width - 1)];
 
     public void SetPixels(Color[] colors)
     {
@@ -170,7 +163,6 @@ public class Texture2D : Texture
         Array.Copy(colors, m_pixels, m_pixels.Length);
     }
 
-    public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
     public void Apply() { }
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -215,7 +207,6 @@ public class Mesh : Object
         m_triangles = (int[])m_triangles.Clone();
     }
 
-    public int vertexCount => m_vertices.Length;
     public Bounds bounds { get => m_bounds; set => m_bounds = value; }
 
     public Vector3[] vertices
@@ -230,11 +221,6 @@ public class Mesh : Object
         set => m_normals = (Vector3[])(value ?? new Vector3[0]).Clone();
     }
 
-    public Vector2[] uv
-    {
-        get => (Vector2[])m_uv.Clone();
-        set => m_uv = (Vector2[])(value ?? new Vector2[0]).Clone();
-    }
 
     public int[] triangles
     {
@@ -333,11 +319,6 @@ public class Renderer : Component
         set => sharedMaterial = value;
     }
 
-    public Material[] sharedMaterials
-    {
-        get => m_sharedMaterial != null ? new[] { m_sharedMaterial } : new Material[0];
-        set => sharedMaterial = value != null && value.Length > 0 ? value[0] : null;
-    }
 
     internal override void OnCloned() => m_materialInstanced = false;
 }
@@ -399,7 +380,6 @@ public class Light : Behaviour
     public float intensity { get; set; } = 1f;
     public Color color { get; set; } = Color.white;
     public LightShadows shadows { get; set; } = LightShadows.None;
-    public float spotAngle { get; set; } = 30f;
 }
 
 public class ParticleSystem : Component
@@ -426,12 +406,10 @@ public class ParticleSystem : Component
     public ShapeModule shape => new ShapeModule(this);
 
     public bool isPlaying => m_playing;
-    public bool isStopped => !m_playing;
 
     public void Play() => m_playing = true;
     public void Stop() => m_playing = false;
     public void Clear() { }
-    public void Emit(int count) { }
 
     public struct MinMaxCurve
     {
