@@ -14,7 +14,6 @@ namespace Jotunn
 
         internal static ManualLogSource Log;
         private Harmony _harmony;
-        private static ObjectDB _lastAnnounced;
 
         private void Awake()
         {
@@ -24,36 +23,20 @@ namespace Jotunn
                 postfix: new HarmonyMethod(typeof(Main), nameof(ObjectDBAwakePostfix)));
         }
 
-        // An ObjectDB that woke before this plug-in did (so before its postfix existed) is
-        // announced here, once the plug-ins that depend on this one have subscribed.
-        private void Start()
-        {
-            var db = ObjectDB.instance;
-            if (db != null && !ReferenceEquals(db, _lastAnnounced)) VanillaPrefabsAvailable(db);
-        }
-
         private void OnDestroy()
         {
             _harmony?.UnpatchAll(ModGuid);
             _harmony = null;
-            _lastAnnounced = null;
             PrefabManager.Instance.Reset();
             ItemManager.Instance.Reset();
             PieceManager.Instance.Reset();
-            InputManager.Instance.Reset();
             if (ReferenceEquals(Log, Logger)) Log = null;
         }
 
         private static void ObjectDBAwakePostfix(ObjectDB __instance)
         {
-            VanillaPrefabsAvailable(__instance);
-        }
-
-        private static void VanillaPrefabsAvailable(ObjectDB db)
-        {
-            _lastAnnounced = db;
-            ItemManager.Instance.RegisterAll(db);
-            PieceManager.Instance.RegisterAll(db);
+            ItemManager.Instance.RegisterAll(__instance);
+            PieceManager.Instance.RegisterAll(__instance);
             PrefabManager.RaiseVanillaPrefabsAvailable();
         }
 

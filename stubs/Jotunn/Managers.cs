@@ -36,11 +36,6 @@ namespace Jotunn.Managers
         /// <summary>Copies the vanilla prefab <paramref name="baseName"/> under the inactive holder (so it does not wake) and names it <paramref name="name"/>.</summary>
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
-            if (string.IsNullOrEmpty(name))
-            {
-                Main.Warn("CreateClonedPrefab: the new prefab needs a name.");
-                return null;
-            }
             var existing = FindCustom(name);
             if (existing != null)
             {
@@ -92,13 +87,7 @@ namespace Jotunn.Managers
 
         internal static void RaiseVanillaPrefabsAvailable()
         {
-            var handlers = OnVanillaPrefabsAvailable;
-            if (handlers == null) return;
-            foreach (Action handler in handlers.GetInvocationList())
-            {
-                try { handler(); }
-                catch (Exception e) { Main.Warn($"An OnVanillaPrefabsAvailable handler failed: {e}"); }
-            }
+            OnVanillaPrefabsAvailable?.Invoke();
         }
 
         internal void Reset()
@@ -183,7 +172,6 @@ namespace Jotunn.Managers
 
         private static void Register(CustomStatusEffect effect, ObjectDB db)
         {
-            db.m_StatusEffects ??= new List<StatusEffect>();
             Registry.AddOnce(db.m_StatusEffects, effect.StatusEffect);
         }
 
@@ -193,7 +181,6 @@ namespace Jotunn.Managers
             if (prefab == null) return;
             if (item.ItemDrop.m_itemData != null) item.ItemDrop.m_itemData.m_dropPrefab = prefab;
 
-            db.m_items ??= new List<GameObject>();
             Registry.AddOnce(db.m_items, prefab);
             Registry.AddToScene(prefab);
 
@@ -208,7 +195,6 @@ namespace Jotunn.Managers
             recipe.m_craftingStation = Registry.FindCraftingStation(config.CraftingStation, prefab.name);
             recipe.m_minStationLevel = config.MinStationLevel;
             recipe.m_resources = Registry.ResolveRequirements(config.Requirements, db, prefab.name);
-            db.m_recipes ??= new List<Recipe>();
             Registry.AddOnce(db.m_recipes, recipe);
         }
     }
@@ -262,37 +248,16 @@ namespace Jotunn.Managers
             piece.Piece.m_resources = Registry.ResolveRequirements(config.Requirements, db, prefab.name);
 
             var table = FindPieceTable(config.PieceTable, db);
-            if (table != null)
-            {
-                table.m_pieces ??= new List<GameObject>();
-                Registry.AddOnce(table.m_pieces, prefab);
-            }
+            if (table != null) Registry.AddOnce(table.m_pieces, prefab);
             else Main.Warn($"AddPiece: no piece table '{config.PieceTable}' for '{prefab.name}'.");
             Registry.AddToScene(prefab);
         }
 
-        /// <summary>The build-piece table of the tool item of that name (e.g. "Hammer"), else a tool's table whose object has that name.</summary>
+        /// <summary>The build-piece table of the tool item of that name (e.g. "Hammer").</summary>
         private static PieceTable FindPieceTable(string name, ObjectDB db)
         {
-            if (string.IsNullOrEmpty(name)) return null;
-            var table = BuildPiecesOf(Registry.FindByName(db.m_items, name));
-            if (table != null) return table;
-            if (db.m_items == null) return null;
-            foreach (var item in db.m_items)
-            {
-                table = BuildPiecesOf(item);
-                if (table != null && table.gameObject.name == name) return table;
-            }
-            return null;
-        }
-
-        private static PieceTable BuildPiecesOf(GameObject item)
-        {
-            if (item == null) return null;
-            var drop = item.GetComponent<ItemDrop>();
-            if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) return null;
-            var table = drop.m_itemData.m_shared.m_buildPieces;
-            return table != null ? table : null;
+            var tool = Registry.FindByName(db.m_items, name);
+            return tool != null ? tool.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces : null;
         }
     }
 
@@ -302,22 +267,11 @@ namespace Jotunn.Managers
         private static InputManager _instance;
         public static InputManager Instance => _instance ??= new InputManager();
 
-        private readonly Dictionary<string, ButtonConfig> _buttons = new Dictionary<string, ButtonConfig>();
-
         /// <summary>Binds the button's name in the game's input to the key of its config entry (adding it or rebinding it).</summary>
         public void AddButton(string modGuid, ButtonConfig button)
         {
-            if (button == null || string.IsNullOrEmpty(button.Name))
-            {
-                Main.Warn($"AddButton: a button from '{modGuid}' has no name.");
-                return;
-            }
-            if (button.Config == null) Main.Warn($"AddButton: button '{button.Name}' has no config entry; bound to no key.");
-            _buttons[button.Name] = button;
-            ZInput.AddButton(button.Name, button.Config != null ? button.Config.Value : KeyCode.None);
+            ZInput.AddButton(button.Name, button.Config.Value);
         }
-
-        internal void Reset() => _buttons.Clear();
     }
 
     /// <summary>Look-ups and list helpers shared by the managers.</summary>
@@ -340,7 +294,6 @@ namespace Jotunn.Managers
         {
             var scene = ZNetScene.instance;
             if (scene == null) return;
-            scene.m_prefabs ??= new List<GameObject>();
             AddOnce(scene.m_prefabs, prefab);
         }
 
