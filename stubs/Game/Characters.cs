@@ -53,7 +53,6 @@ public class Character : MonoBehaviour
     private void FixedUpdate()
     {
         if (!IsOwnerView()) return;
-        TerrainChunks.Ensure(transform.position);
         float dt = Time.fixedDeltaTime;
         UpdateGroundContact(dt);
         UpdateWalking(dt);
