@@ -110,7 +110,10 @@ public sealed class GameSession : IDisposable
         float best = float.MinValue;
         for (float x = -2600f; x <= 2600f; x += 25f)
             for (float z = -2600f; z <= 2600f; z += 25f)
-                if (gen.GetHeight(x, z) > best) { best = gen.GetHeight(x, z); peak = new Vector2(x, z); }
+            {
+                float h = gen.GetHeight(x, z);
+                if (h > best) { best = h; peak = new Vector2(x, z); }
+            }
         for (float yaw = 0f; yaw < 360f; yaw += 15f)
         {
             var dir = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
