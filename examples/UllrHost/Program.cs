@@ -18,6 +18,7 @@ var player = GameBoot.SpawnPlayer(0f, 0f);
 var players = new List<Player> { player };
 var items = new Dictionary<string, string> { ["skis"] = PlayerSkiController.SkisPrefabName, ["snowboard"] = PlayerSkiController.SnowboardPrefabName };
 var pieces = new Dictionary<string, string> { ["ramp"] = "ullr_jump_ramp", ["gate"] = "ullr_slalom_gate", ["tow"] = "ullr_rope_tow" };
+var heldFrame = -1; // the last frame that a press or hold ran with its keys held
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -31,15 +32,15 @@ while ((line = Console.ReadLine()) != null)
         switch (a[0])
         {
             case "quit": return;
-            case "goto": GameBoot.PutOnGround(player, F(1), F(2)); Engine.Frame(); break;
+            case "goto": player.TeleportTo(F(1), F(2)); Engine.Frame(); break;
             case "look": player.SetLookYaw(F(1)); Engine.Frame(); break;
             case "equip":
                 if (player.m_utilityItem != null) player.UnequipItem(player.m_utilityItem);
                 if (a[1] != "none") player.EquipItem(ItemDrop.TakeFromPrefab(ObjectDB.instance.GetItemPrefab(items[a[1]])));
                 Engine.Frame();
                 break;
-            case "press": Hold(a.Skip(1)); Engine.Frame(); Input.HeldKeys.Clear(); break;
-            case "hold": Hold(a.Skip(1).Take(a.Length - 2)); Engine.Step(F(a.Length - 1)); Input.HeldKeys.Clear(); break;
+            case "press": Hold(a.Skip(1)); Engine.Frame(); heldFrame = Time.frameCount; Input.HeldKeys.Clear(); break;
+            case "hold": Hold(a.Skip(1).Take(a.Length - 2)); Engine.Step(F(a.Length - 1)); heldFrame = Time.frameCount; Input.HeldKeys.Clear(); break;
             case "wait": Engine.Step(F(1)); break;
             case "place":
                 var prefab = ZNetScene.instance.GetPrefab(pieces[a[1]]);
@@ -62,8 +63,10 @@ while ((line = Console.ReadLine()) != null)
 
 void Hold(IEnumerable<string> keys)
 {
-    Input.HeldKeys.Clear();
-    foreach (var k in keys) Input.HeldKeys.Add(Enum.Parse<KeyCode>(k, true));
+    var held = keys.Select(k => Enum.Parse<KeyCode>(k, true)).ToHashSet();
+    // Keys held in the engine's last frame are let go for a frame first, so each command starts a new press.
+    if (Time.frameCount == heldFrame) Engine.Frame();
+    Input.HeldKeys = held;
 }
 
 void PrintState()

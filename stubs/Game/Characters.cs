@@ -30,6 +30,8 @@ public class Character : MonoBehaviour
     protected bool m_groundContact;
     protected bool m_running;
     protected bool m_crouching;
+    /// <summary>Set by Player.TeleportTo until the frame's LateUpdate: the body is held, with no ground contact or walking.</summary>
+    protected bool m_teleporting;
 
     static readonly int s_animForward = ZSyncAnimation.GetHash("forward_speed");
     static readonly int s_animOnGround = ZSyncAnimation.GetHash("onGround");
@@ -52,7 +54,7 @@ public class Character : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (!IsOwnerView()) return;
+        if (!IsOwnerView() || m_teleporting) return;
         float dt = Time.fixedDeltaTime;
         UpdateGroundContact(dt);
         UpdateWalking(dt);
@@ -298,7 +300,17 @@ public class Player : Humanoid
         this == m_localPlayer && IsOwnerView() && !IsDead() && !InventoryGui.IsVisible() && !Menu.IsVisible();
 
     public bool InPlaceMode() => false;
-    public bool IsTeleporting() => false;
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Host: moves the player to stand on the ground at x, z the way a teleport does; it is under way until the next frame's LateUpdate.</summary>
+    public void TeleportTo(float x, float z)
+    {
+        GameBoot.PutOnGround(this, x, z);
+        m_teleporting = true;
+    }
+
+    private void LateUpdate() => m_teleporting = false;
+
     public string GetPlayerName() => m_playerName;
 
     /// <summary>Host: the look direction's yaw in degrees (0 = +z).</summary>
