@@ -410,8 +410,8 @@ namespace UllrSkiAndSnowboard.Physics
                 _headingYaw = Mathf.Repeat(_headingYaw + applyYawDelta, 360f);
 
                 Vector3 worldForwardDir = Quaternion.Euler(0f, _headingYaw, 0f) * Vector3.forward;
-                Vector3 tangentialForward = Vector3.ProjectOnPlane(worldForwardDir, groundNormal).normalized;
-                if (tangentialForward.sqrMagnitude < 0.01f) tangentialForward = worldForwardDir;
+                Vector3 tangentialForward = Vector3.ProjectOnPlane(worldForwardDir, groundNormal);
+                tangentialForward = tangentialForward.sqrMagnitude < 0.01f ? worldForwardDir : tangentialForward.normalized;
 
                 Vector3 slopeRightDir = Vector3.Cross(groundNormal, tangentialForward).normalized;
 

@@ -19,6 +19,7 @@ namespace UllrSkiAndSnowboard.Structures
         private ZNetView _nview;
         private MeshRenderer[] _accentRenderers;
         private Light _gateLight;
+        private Material _bannerMat;
         /// <summary>
         /// Starts at -1, which no mode matches, so the first non-forced refresh still applies
         /// colors.
@@ -69,6 +70,7 @@ namespace UllrSkiAndSnowboard.Structures
         private void OnDestroy()
         {
             ActiveGates.Remove(this);
+            if (_bannerMat != null) Destroy(_bannerMat);
         }
 
         private void Update()
@@ -107,8 +109,11 @@ namespace UllrSkiAndSnowboard.Structures
                     break;
             }
 
-            // Runs only when the mode changes, so a material is not built every frame.
+            // Runs only when the mode changes, so a material is not built every frame. The one it
+            // replaces is destroyed, as is the last one when the gate goes.
             var bannerMat = ProceduralAssets.CreateGateBannerMaterial(accentColor, emitColor);
+            if (_bannerMat != null) Destroy(_bannerMat);
+            _bannerMat = bannerMat;
             if (_accentRenderers != null)
             {
                 for (int i = 0; i < _accentRenderers.Length; i++)

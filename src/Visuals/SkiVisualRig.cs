@@ -317,12 +317,12 @@ namespace UllrSkiAndSnowboard.Visuals
                 // The normal is taken into player space because _activeRoot and m_visual are
                 // rotated locally.
                 var localNormal = transform.InverseTransformDirection(hit.normal);
-                var alignedForward = Vector3.ProjectOnPlane(Vector3.forward, localNormal).normalized;
+                var alignedForward = Vector3.ProjectOnPlane(Vector3.forward, localNormal);
                 // The projection shrinks toward zero as the normal nears the forward axis. Below a
                 // length of 0.1 the rig keeps the level rotation.
                 if (alignedForward.sqrMagnitude > 0.01f)
                 {
-                    slopeAlign = Quaternion.LookRotation(alignedForward, localNormal);
+                    slopeAlign = Quaternion.LookRotation(alignedForward.normalized, localNormal);
                 }
             }
             // t = deltaTime * 14. At 60 fps that is about 0.23, so roughly a quarter of the gap
