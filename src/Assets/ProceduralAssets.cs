@@ -481,8 +481,8 @@ namespace UllrSkiAndSnowboard.Assets
         }
 
         /// <summary>
-        /// The strip runs along Z (the lerped "x" value is written into Z) and is a single-sided
-        /// two-vertex-wide ribbon, so it has no thickness and no end caps.
+        /// The strip runs along Z and is a single-sided two-vertex-wide ribbon, so it has no
+        /// thickness and no end caps.
         /// </summary>
         private static Mesh BuildRibbonRuneStripMesh(float length, float width, float yOffset, float tipCurlStart, float tipHeight)
         {
@@ -497,15 +497,15 @@ namespace UllrSkiAndSnowboard.Assets
             for (int i = 0; i <= segments; i++)
             {
                 float t = (float)i / segments;
-                float x = Mathf.Lerp(-half, half, t);
-                float absX = Mathf.Abs(x);
+                float z = Mathf.Lerp(-half, half, t);
+                float absZ = Mathf.Abs(z);
 
                 float localYOffset = yOffset;
-                if (absX > tipCurlStart)
+                if (absZ > tipCurlStart)
                 {
                     // The 0.05 floor keeps the divisor positive when tipCurlStart is at or beyond
                     // half the length.
-                    float pull = (absX - tipCurlStart) / Mathf.Max(0.05f, half - tipCurlStart);
+                    float pull = (absZ - tipCurlStart) / Mathf.Max(0.05f, half - tipCurlStart);
                     localYOffset += (pull * pull) * tipHeight;
                 }
 
@@ -516,8 +516,8 @@ namespace UllrSkiAndSnowboard.Assets
                 // the middle almost untouched.
                 float taper = halfWidth * sinePulse * (1f - 0.45f * Mathf.Pow(Mathf.Abs(t - 0.5f) * 2f, 3f));
 
-                verts.Add(new Vector3(-taper, localYOffset, x));
-                verts.Add(new Vector3(taper, localYOffset, x));
+                verts.Add(new Vector3(-taper, localYOffset, z));
+                verts.Add(new Vector3(taper, localYOffset, z));
 
                 // V runs 0 to 6 so a tiling texture repeats six times along the strip.
                 uvs.Add(new Vector2(0f, t * 6f));
@@ -608,7 +608,7 @@ namespace UllrSkiAndSnowboard.Assets
                 // The first 8 percent is a lead-in rising from -0.18 to 0; after that the top
                 // follows 0.28c + 1.47c squared, reaching 0.28 + 1.47 = 1.75 at the far end.
                 if (t < 0.08f) topY = Mathf.Lerp(-0.18f, 0f, t / 0.08f);
-                else topY = (0.28f * curveFactor) + ((1.19f + 0.28f) * curveFactor * curveFactor);
+                else topY = (0.28f * curveFactor) + (1.47f * curveFactor * curveFactor);
 
                 verts.Add(new Vector3(-width, bottomY, z));
                 verts.Add(new Vector3(width, bottomY, z));
@@ -634,7 +634,7 @@ namespace UllrSkiAndSnowboard.Assets
         }
 
         /// <summary>
-        /// Builds two rails into one mesh; each rail's vertices start at base_v so stitching
+        /// Builds two rails into one mesh; each rail's vertices start at baseVertex so stitching
         /// indexes into its own block.
         /// </summary>
         private static Mesh BuildJumpRampRailsMesh()
@@ -648,7 +648,7 @@ namespace UllrSkiAndSnowboard.Assets
 
             for (int r = 0; r < 2; r++)
             {
-                int base_v = verts.Count;
+                int baseVertex = verts.Count;
                 float x = xOffsets[r];
                 float halfWidth = 0.06f;
 
@@ -662,7 +662,7 @@ namespace UllrSkiAndSnowboard.Assets
                     float curveFactor = Mathf.Clamp01((t - 0.08f) / 0.92f);
                     float topY;
                     if (t < 0.08f) topY = 0f;
-                    else topY = (0.28f * curveFactor) + ((1.19f + 0.28f) * curveFactor * curveFactor);
+                    else topY = (0.28f * curveFactor) + (1.47f * curveFactor * curveFactor);
                     // Lifts the rail bottom 0.02 above the deck surface curve before adding the
                     // 0.09 rail height.
                     topY += 0.02f;
@@ -677,9 +677,9 @@ namespace UllrSkiAndSnowboard.Assets
                     uvs.Add(new Vector2(1f, t));
                     uvs.Add(new Vector2(0f, t));
                 }
-                // Must be called right after each rail's vertices are added, while base_v still
+                // Must be called right after each rail's vertices are added, while baseVertex still
                 // marks that rail's first vertex.
-                StitchLoftedTubeOffset(verts, tris, segments, base_v);
+                StitchLoftedTubeOffset(verts, tris, segments, baseVertex);
             }
 
             Mesh mesh = new Mesh();
@@ -732,10 +732,9 @@ namespace UllrSkiAndSnowboard.Assets
         {
             int startIdx = verts.Count;
             Vector3 axis = (p1 - p0).normalized;
-            Vector3 v = axis;
             // Picks right instead of up when the axis is nearly vertical, since crossing
             // near-parallel vectors would give a near-zero basis.
-            Vector3 u = Vector3.Cross(v, Mathf.Abs(v.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+            Vector3 u = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
             Vector3 w = Vector3.Cross(axis, u).normalized;
 
             for (int r = 0; r <= 1; r++)
@@ -747,7 +746,7 @@ namespace UllrSkiAndSnowboard.Assets
                     float theta = (float)s / sides * Mathf.PI * 2f;
                     Vector3 offset = (u * Mathf.Cos(theta) + w * Mathf.Sin(theta)) * radius;
                     verts.Add(center + offset);
-                    uvs.Add(new Vector2((float)s / sides, (float)r));
+                    uvs.Add(new Vector2((float)s / sides, r));
                 }
             }
 
