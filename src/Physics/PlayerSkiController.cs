@@ -135,7 +135,7 @@ namespace UllrSkiAndSnowboard.Physics
             // Toggle button: clip in / click out
             if (gameplayInputReady)
             {
-                if (ZInput.GetButtonDown("Ullr_ToggleRide") || Input.GetKeyDown(UllrPlugin.ToggleRideKey.Value))
+                if (ZInput.GetButtonDown(UllrPlugin.ToggleRideButtonName) || Input.GetKeyDown(UllrPlugin.ToggleRideKey.Value))
                 {
                     if (_ridingActive)
                     {
@@ -266,17 +266,16 @@ namespace UllrSkiAndSnowboard.Physics
 
             if (active)
             {
-                Vector3 baseForward;
+                Vector3 flatForward;
                 if (_player.m_body != null && _player.m_body.linearVelocity.sqrMagnitude > 2.2f)
                 {
-                    baseForward = Vector3.ProjectOnPlane(_player.m_body.linearVelocity, Vector3.up);
+                    flatForward = Vector3.ProjectOnPlane(_player.m_body.linearVelocity, Vector3.up);
                 }
                 else
                 {
-                    baseForward = Vector3.ProjectOnPlane(_player.GetLookDir(), Vector3.up);
+                    flatForward = Vector3.ProjectOnPlane(_player.GetLookDir(), Vector3.up);
                 }
 
-                Vector3 flatForward = baseForward;
                 if (flatForward.sqrMagnitude < 0.01f) flatForward = _player.transform.forward;
 
                 _headingYaw = Quaternion.LookRotation(flatForward.normalized, Vector3.up).eulerAngles.y;
@@ -286,8 +285,8 @@ namespace UllrSkiAndSnowboard.Physics
 
                 if (!silent)
                 {
-                    string gearMode = _equippedGear == RideGearType.Snowboard ? "Clicked into Moder's Drakkar Snowboard!" : "Clicked into Ullr's Frost-Rune Skis!";
-                    _player.Message(MessageHud.MessageType.Center, gearMode);
+                    string clickedInMessage = _equippedGear == RideGearType.Snowboard ? "Clicked into Moder's Drakkar Snowboard!" : "Clicked into Ullr's Frost-Rune Skis!";
+                    _player.Message(MessageHud.MessageType.Center, clickedInMessage);
                     PlayClip(ProceduralAssets.FrostChimeClip, 0.65f, 1.15f);
                 }
             }
@@ -602,12 +601,11 @@ namespace UllrSkiAndSnowboard.Physics
         private void PerformBunnyHop()
         {
             if (_player.m_body == null) return;
-            float heightRatio = HopChargeRatio;
             bool isSnowboard = _equippedGear == RideGearType.Snowboard;
 
             float minHop = isSnowboard ? 5.6f : 5.2f;
             float maxHop = isSnowboard ? 8.3f : 7.7f;
-            float launchVertical = Mathf.Lerp(minHop, maxHop, heightRatio);
+            float launchVertical = Mathf.Lerp(minHop, maxHop, HopChargeRatio);
 
             Vector3 currentVel = _player.m_body.linearVelocity;
             Vector3 snowNormal = Vector3.Slerp(Vector3.up, _smoothedNormal, 0.28f).normalized;
@@ -697,8 +695,7 @@ namespace UllrSkiAndSnowboard.Physics
 
         private void ApplyPlayerVisualAndAnim(Rigidbody body, bool grounded, float steerInput, RideSyncFlags flags)
         {
-            Quaternion ridingRot = Quaternion.Euler(0f, _headingYaw, 0f);
-            body.rotation = ridingRot;
+            body.rotation = Quaternion.Euler(0f, _headingYaw, 0f);
             body.angularVelocity = Vector3.zero;
 
             _player.UpdateEyeRotation();
@@ -774,17 +771,17 @@ namespace UllrSkiAndSnowboard.Physics
 
         private RideGearType DetectEquippedGearFromPlayer()
         {
-            ItemDrop.ItemData? u = _player.m_utilityItem;
-            if (u == null) return RideGearType.None;
+            ItemDrop.ItemData? utilityItem = _player.m_utilityItem;
+            if (utilityItem == null) return RideGearType.None;
 
-            string? actualPrefab = u.m_dropPrefab != null ? u.m_dropPrefab.name : u.m_shared?.m_name;
+            string? actualPrefab = utilityItem.m_dropPrefab != null ? utilityItem.m_dropPrefab.name : utilityItem.m_shared?.m_name;
             if (string.IsNullOrEmpty(actualPrefab)) return RideGearType.None;
 
-            if (actualPrefab == SkisPrefabName || u.m_shared.m_name == "$item_ullr_skis" || u.m_shared.m_name.Contains("Ullr's"))
+            if (actualPrefab == SkisPrefabName || utilityItem.m_shared.m_name == "$item_ullr_skis" || utilityItem.m_shared.m_name.Contains("Ullr's"))
             {
                 return RideGearType.Skis;
             }
-            if (actualPrefab == SnowboardPrefabName || u.m_shared.m_name == "$item_moder_snowboard" || u.m_shared.m_name.Contains("Moder's"))
+            if (actualPrefab == SnowboardPrefabName || utilityItem.m_shared.m_name == "$item_moder_snowboard" || utilityItem.m_shared.m_name.Contains("Moder's"))
             {
                 return RideGearType.Snowboard;
             }
@@ -1004,12 +1001,12 @@ namespace UllrSkiAndSnowboard.Physics
 
             float boxW = 320f;
             float boxH = SlalomRaceTracker.IsRaceActive ? 74f : 54f;
-            Rect valleyRect = new Rect((Screen.width - boxW) * 0.5f, Screen.height - 156f, boxW, boxH);
+            Rect hudRect = new Rect((Screen.width - boxW) * 0.5f, Screen.height - 156f, boxW, boxH);
 
-            GUI.Box(valleyRect, GUIContent.none, _hudBoxStyle);
+            GUI.Box(hudRect, GUIContent.none, _hudBoxStyle);
 
             string row1 = $"{gearName}  •  {kmh:0} km/h{statusTag}";
-            GUI.Label(new Rect(valleyRect.x, valleyRect.y + 6f, valleyRect.width, 24f), row1, _hudTitleStyle);
+            GUI.Label(new Rect(hudRect.x, hudRect.y + 6f, hudRect.width, 24f), row1, _hudTitleStyle);
 
             string row2 = SlalomRaceTracker.IsRaceActive
                 ? $"SLALOM {SlalomRaceTracker.CurrentElapsed:0.00}s  |  Gates: {SlalomRaceTracker.CheckpointsCleared}  |  Peak: {SlalomRaceTracker.PeakSpeedKmh:0} km/h"
@@ -1017,7 +1014,7 @@ namespace UllrSkiAndSnowboard.Physics
                     ? $"POP CHARGE: {Mathf.RoundToInt(HopChargeRatio * 100f)}% (Release Space!)"
                     : $"[W] Tuck/Push  [S] Brake  [Space] Hop  [RMB] Air Grab  [{UllrPlugin.ToggleRideKey.Value}] Unclip";
 
-            GUI.Label(new Rect(valleyRect.x, valleyRect.y + 30f, valleyRect.width, 22f), row2, _hudSubStyle);
+            GUI.Label(new Rect(hudRect.x, hudRect.y + 30f, hudRect.width, 22f), row2, _hudSubStyle);
         }
 
         private void EnsureHudStyles()
