@@ -61,13 +61,13 @@ namespace UllrSkiAndSnowboard
         private void BindConfiguration()
         {
             Config.SaveOnConfigSet = true;
-            var adminattrs = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            var adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
 
-            MaxSpeedMultiplier = Config.Bind("1 - Physics (Server Synced)", "MaxSpeedMultiplier", 1.0f, new ConfigDescription("Multiplier on top downhill speed (~25 m/s / 90 km/h at 1.0).", new AcceptableValueRange<float>(0.5f, 2.5f), adminattrs));
-            SlopeAccelerationMultiplier = Config.Bind("1 - Physics (Server Synced)", "SlopeAccelerationMultiplier", 1.0f, new ConfigDescription("Multiplier on downhill slope gravity acceleration.", new AcceptableValueRange<float>(0.5f, 2.5f), adminattrs));
-            GrantFrostResistance = Config.Bind("1 - Physics (Server Synced)", "GrantFrostResistance", true, new ConfigDescription("Grant Ullr's Frost Ward (Frost Resistance) while Mythic Skis or Snowboard are equipped.", null, adminattrs));
-            AllowNonSnowRiding = Config.Bind("1 - Physics (Server Synced)", "AllowNonSnowRiding", false, new ConfigDescription("If true, allows full-speed skiing/snowboarding on grass/dirt outside Mountain/Snow too.", null, adminattrs));
-            DefaultNewWorldSeed = Config.Bind("2 - World Seed (Server)", "DefaultNewWorldSeed", "", new ConfigDescription("Optional curated world seed applied when creating a brand new world (overridden by ULLR_WORLD_SEED env var).", null, adminattrs));
+            MaxSpeedMultiplier = Config.Bind("1 - Physics (Server Synced)", "MaxSpeedMultiplier", 1.0f, new ConfigDescription("Multiplier on top downhill speed (~25 m/s / 90 km/h at 1.0).", new AcceptableValueRange<float>(0.5f, 2.5f), adminOnly));
+            SlopeAccelerationMultiplier = Config.Bind("1 - Physics (Server Synced)", "SlopeAccelerationMultiplier", 1.0f, new ConfigDescription("Multiplier on downhill slope gravity acceleration.", new AcceptableValueRange<float>(0.5f, 2.5f), adminOnly));
+            GrantFrostResistance = Config.Bind("1 - Physics (Server Synced)", "GrantFrostResistance", true, new ConfigDescription("Grant Ullr's Frost Ward (Frost Resistance) while Mythic Skis or Snowboard are equipped.", null, adminOnly));
+            AllowNonSnowRiding = Config.Bind("1 - Physics (Server Synced)", "AllowNonSnowRiding", false, new ConfigDescription("If true, allows full-speed skiing/snowboarding on grass/dirt outside Mountain/Snow too.", null, adminOnly));
+            DefaultNewWorldSeed = Config.Bind("2 - World Seed (Server)", "DefaultNewWorldSeed", "", new ConfigDescription("Optional curated world seed applied when creating a brand new world (overridden by ULLR_WORLD_SEED env var).", null, adminOnly));
 
             ToggleRideKey = Config.Bind("3 - Controls & HUD (Client)", "ToggleRideKey", KeyCode.X, "Hotkey to click into / unclip from your equipped Skis or Snowboard.");
             AutoEngageOnSlope = Config.Bind("3 - Controls & HUD (Client)", "AutoEngageOnSlope", true, "Automatically click into riding mode when sprinting onto a snowy slope (>8.5 deg) or Jump Ramp.");

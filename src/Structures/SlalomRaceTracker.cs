@@ -36,10 +36,10 @@ namespace UllrSkiAndSnowboard.Structures
             if (player == null) return;
 
             // Track speed record during race
-            float speedMs = velocity.magnitude;
-            if (_raceActive && speedMs > _peakSpeedMps)
+            float speedMps = velocity.magnitude;
+            if (_raceActive && speedMps > _peakSpeedMps)
             {
-                _peakSpeedMps = speedMs;
+                _peakSpeedMps = speedMps;
             }
 
             // Check if player crosses central plane of any active gate (Z axis local forward plane thin trigger bounds)
@@ -52,7 +52,7 @@ namespace UllrSkiAndSnowboard.Structures
                 if (gate == null) continue;
 
                 int gateId = gate.GetInstanceID();
-                if (_gateCooldowns.TryGetValue(gateId, out float coolEnd) && now < coolEnd)
+                if (_gateCooldowns.TryGetValue(gateId, out float cooldownEnd) && now < cooldownEnd)
                 {
                     continue;
                 }
@@ -70,7 +70,7 @@ namespace UllrSkiAndSnowboard.Structures
                     // A 2s lockout stops one pass through the 2.5m-thick box from firing on
                     // several frames.
                     _gateCooldowns[gateId] = now + 2.0f;
-                    OnPassGate(player, gate, gateId, speedMs, gearDisplayName);
+                    OnPassGate(player, gate, gateId, speedMps, gearDisplayName);
                 }
             }
         }
