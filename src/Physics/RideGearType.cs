@@ -1,4 +1,3 @@
-#nullable disable
 namespace UllrSkiAndSnowboard.Physics;
 
 /// <summary>
