@@ -391,7 +391,6 @@ public class ParticleSystem : Component
     MinMaxCurve m_startLifetime = 5f, m_startSpeed = 5f, m_startSize = 1f, m_gravityModifier = 0f, m_rateOverTime = 10f;
     MinMaxGradient m_startColor = Color.white;
     int m_maxParticles = 1000;
-    bool m_emissionEnabled = true, m_shapeEnabled = true;
     ParticleSystemShapeType m_shapeType = ParticleSystemShapeType.Cone;
     float m_shapeAngle = 25f, m_shapeRadius = 1f;
     bool m_playing;
@@ -454,7 +453,6 @@ public class ParticleSystem : Component
         readonly ParticleSystem m_ps;
         internal EmissionModule(ParticleSystem ps) { m_ps = ps; }
 
-        public bool enabled { get => m_ps.m_emissionEnabled; set => m_ps.m_emissionEnabled = value; }
         public MinMaxCurve rateOverTime { get => m_ps.m_rateOverTime; set => m_ps.m_rateOverTime = value; }
     }
 
@@ -463,7 +461,6 @@ public class ParticleSystem : Component
         readonly ParticleSystem m_ps;
         internal ShapeModule(ParticleSystem ps) { m_ps = ps; }
 
-        public bool enabled { get => m_ps.m_shapeEnabled; set => m_ps.m_shapeEnabled = value; }
         public ParticleSystemShapeType shapeType { get => m_ps.m_shapeType; set => m_ps.m_shapeType = value; }
         public float angle { get => m_ps.m_shapeAngle; set => m_ps.m_shapeAngle = value; }
         public float radius { get => m_ps.m_shapeRadius; set => m_ps.m_shapeRadius = value; }
